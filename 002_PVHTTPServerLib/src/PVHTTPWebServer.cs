@@ -32,7 +32,9 @@ namespace PVHTTPServerLib
             Starting,
             Running,
             Stopping,
-            Stopped
+            Stopped,
+            Idle,
+            Fail
         };
 
         /// <summary>
@@ -118,6 +120,10 @@ namespace PVHTTPServerLib
 
                         case WebServer.State.Stopped:
                             enRetVal = ERunState.Stopped;
+                            break;
+
+                        case WebServer.State.Failed:
+                            enRetVal = ERunState.Fail;
                             break;
                     }
                 }
@@ -305,8 +311,8 @@ namespace PVHTTPServerLib
                 sLog                = String.Format("From {0} ERROR: {1}", request.RemoteEndPoint.Address.ToString(), sError);
 
                 var buffer = System.Text.Encoding.UTF8.GetBytes(sLog);
-                response.OutputStream.Write(buffer, 0, buffer.Count());
                 response.StatusCode = 500;
+                response.OutputStream.Write(buffer, 0, buffer.Count());
             }
             else if (sLog != null)
             {

@@ -615,8 +615,8 @@ namespace PVHTTPServer {
             tbutnRun.Enabled = ((httpsrv == null) || (httpsrv.State == PVHTTPWebServer.ERunState.Idle));
             tbutnStop.Enabled = isRunning;
             butnSetDefault.Enabled = !isRunning;
-            // While the server stays in Fail with a ServerError, this logs the error on every
-            // call, including each 200 ms timer tick.
+            // A server in Fail with a ServerError logs the error once: the error is cleared
+            // after it is logged, so the 200 ms timer tick does not log it again.
             if ((httpsrv != null) && (httpsrv.State == PVHTTPWebServer.ERunState.Fail) && (httpsrv.ServerError != null)) {
                 string sMsg = null;
                 if (httpsrv.ServerError as System.Net.HttpListenerException != null) {
@@ -625,6 +625,7 @@ namespace PVHTTPServer {
                     sMsg = string.Format("ERROR: server stopped: {0}", httpsrv.ServerError.Message);
                 }
                 addLogMessage(sMsg, true);
+                httpsrv.ServerError = null;
             }
 
             // Setting ShowInTaskbar makes WinForms recreate the window handle, so it is assigned
@@ -751,6 +752,7 @@ namespace PVHTTPServer {
             // Re-entrancy guard. A tick that arrives while an earlier tick is still inside
             // HandleActivation returns at once, and the count is restored on the way out.
             if (cTimerEntry++ > 0) {
+                cTimerEntry--;
                 return;
             }
 
@@ -851,6 +853,9 @@ namespace PVHTTPServer {
             HandleActivation();
             HandleEULA();
             cFiddle--;
+            if (!CurrentConfiguration.AcceptEULA) {
+                return;
+            }
             addLogMessage("PVProxy Server Loaded");
             if (tbutnRun.Enabled && bAutostart) {
                 HandleStart();
@@ -1019,6 +1024,11 @@ namespace PVHTTPServer {
         private void nudPort_ValueChanged(object sender, EventArgs e) {
         }
         private void FormServer_Load(object sender, EventArgs e) {
+            // Mono raises Load again whenever the handle is recreated, as a ShowInTaskbar change
+            // does: the form is loaded once.
+            if (CurrentConfiguration != null) {
+                return;
+            }
             HandleLoad();
             // Forced on here. The Shown handler then applies the tray option once the window
             // exists.
