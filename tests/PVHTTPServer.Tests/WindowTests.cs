@@ -20,6 +20,7 @@ namespace PVHTTPServer.Tests
         public FormServer Form;
         private readonly Thread thrUI;
         private Control ctlUI;
+        private Exception excUI;
 
         public Window(bool bWaitLoaded = true)
         {
@@ -27,15 +28,24 @@ namespace PVHTTPServer.Tests
             {
                 // Mono's SynchronizationContext for forms belongs to the first UI thread only:
                 // calls go through a control of this thread's own.
-                Control ctl = new Control();
-                ctl.CreateControl();
-                ctlUI = ctl;
-                Form = new FormServer();
-                Application.Run(Form);
+                try
+                {
+                    Control ctl = new Control();
+                    ctl.CreateControl();
+                    ctlUI = ctl;
+                    Form = new FormServer();
+                    Application.Run(Form);
+                }
+                catch (Exception exc)
+                {
+                    excUI = exc;
+                }
             });
             thrUI.SetApartmentState(ApartmentState.STA);
             thrUI.Start();
-            ServerLibTests.WaitFor(() => Form != null);
+            ServerLibTests.WaitFor(() => Form != null || excUI != null);
+            if (excUI != null)
+                throw new Exception("the window did not start", excUI);
             if (bWaitLoaded)
                 ServerLibTests.WaitFor(() => Log().Any(s => s.EndsWith("PVProxy Server Loaded")));
         }
