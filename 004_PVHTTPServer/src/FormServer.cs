@@ -994,7 +994,11 @@ namespace PVHTTPServer {
         #region Utility
         private void LaunchIEProcess(string sUrl) {
             // Process.Start with a file path or URL goes through the shell, so the registered
-            // default handler opens it.
+            // default handler opens it. Mono has no such shell: there the desktop's opener does.
+            if (Environment.OSVersion.Platform == PlatformID.Unix) {
+                System.Diagnostics.Process.Start("xdg-open", sUrl);
+                return;
+            }
             System.Diagnostics.Process.Start(sUrl);
         }
         private static string ExecutableDirectory {
@@ -1095,7 +1099,7 @@ namespace PVHTTPServer {
         }
 
         private void pbxHelpPrefix_Click(object sender, EventArgs e) {
-            Process.Start(sHttpPrefixHelp);
+            LaunchIEProcess(sHttpPrefixHelp);
         }
 
         private void tbutnMenus_Click(object sender, EventArgs e) {
