@@ -630,7 +630,8 @@ namespace PVHTTPServer {
 
             // Setting ShowInTaskbar makes WinForms recreate the window handle, so it is assigned
             // only when the value would change. This method runs on every timer tick.
-            if (ShowInTaskbar != !bMinimizeToIcon) {
+            // Before Shown (during Load) Mono would leave the first window mapped and dead.
+            if (bShown && (ShowInTaskbar != !bMinimizeToIcon)) {
                 ShowInTaskbar = !bMinimizeToIcon;
             }
             if ((trayIcon != null) && (trayIcon.Visible != bMinimizeToIcon)) {
@@ -643,6 +644,7 @@ namespace PVHTTPServer {
 
         #region HandleEvents
         private void FormServer_Shown(object sender, EventArgs e) {
+            bShown = true;
             if (ShowInTaskbar != !bMinimizeToIcon) {
                 ShowInTaskbar = !bMinimizeToIcon;
             }
@@ -663,6 +665,7 @@ namespace PVHTTPServer {
         NotifyIcon trayIcon;
         Icon iconTray;
         bool bMinimizeToIcon = false;
+        bool bShown = false;
         MenuItem menuCtxTrayIconShow;                   //first index zero
         MenuItem menuCtxTrayIconHide;                   //second index one
         MenuItem menuCtxTrayIconExit;                   //last index two

@@ -21,6 +21,7 @@ namespace PVHTTPServer.Tests
         private readonly Thread thrUI;
         private Control ctlUI;
         private Exception excUI;
+        public int cHandlesAtLoad;
 
         public Window(bool bWaitLoaded = true)
         {
@@ -34,6 +35,10 @@ namespace PVHTTPServer.Tests
                     ctl.CreateControl();
                     ctlUI = ctl;
                     Form = new FormServer();
+                    int cHandles = 0;
+                    Form.HandleCreated += (s, e) => cHandles++;
+                    // Mono raises Load again for each new handle: the first Load counts.
+                    Form.Load += (s, e) => { if (cHandlesAtLoad == 0) cHandlesAtLoad = cHandles; };
                     Application.Run(Form);
                 }
                 catch (Exception exc)
@@ -271,6 +276,8 @@ namespace PVHTTPServer.Tests
                 ServerLibTests.WaitFor(() => win.On(() => ((TextBox)win.Item("tbxServer")).Text) == "http://127.0.0.1:1/");
                 Assert.True(win.On(() => ((ToolStripMenuItem)win.Item("startMinimizedToolStripMenuItem")).Checked));
                 Assert.False(win.On(() => win.Form.ShowInTaskbar));
+                // A window replaced during Load stays on screen, dead, under Mono.
+                Assert.Equal(1, win.cHandlesAtLoad);
                 Assert.Equal("secret", win.On(() => ((TextBox)win.Item("tbxPw")).Text));
                 Assert.True(win.On(() => ((ToolStripMenuItem)win.Item("autoloadExtensionsToolStripMenuItem")).Checked));
                 Assert.False(win.On(() => ((ToolStripMenuItem)win.Item("compressionToolStripMenuItem")).Checked));
