@@ -518,8 +518,6 @@ namespace PVHTTPServerLib
                     lRTT                    = Convert.ToInt64(ts.TotalMilliseconds);
                     status                  = IPStatus.Success;
                 }
-
-                tcpClient.Close();
             }
             catch (SocketException seExc)
             {
@@ -528,6 +526,10 @@ namespace PVHTTPServerLib
             catch (Exception exc)
             {
                 sErrorMsg                   = exc.Message;
+            }
+            finally
+            {
+                tcpClient.Close();
             }
             
             XDocument           xdocResponse    = CreateResponseRoot(rpkg);

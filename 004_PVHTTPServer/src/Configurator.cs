@@ -48,10 +48,12 @@ namespace PVHTTPServer
             catch (Exception e)
             {
                 error = e.Message;
+                System.Windows.Forms.MessageBox.Show(error, "Error Loading Configuration");
             }
 
             // A failed or throwing load leaves config null, so defaults are built and passed
-            // through OnAfterLoading just like a loaded instance.
+            // through OnAfterLoading just like a loaded instance. Only a throwing load is reported:
+            // a missing file or one from another major version quietly gives the defaults.
             if (config == null)
             {
                 config = new Configurator();

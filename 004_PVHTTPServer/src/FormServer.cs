@@ -602,7 +602,7 @@ namespace PVHTTPServer {
         }
         /// <summary>
         /// Syncs menu check marks, button enablement, taskbar and tray state, and the state label
-        /// with the current flags and server. Run is enabled only with no server or an Idle one.
+        /// with the current flags and server. Run is enabled with no server or an Idle or failed one.
         /// </summary>
         private void HandleActivation() {
             autostartServerToolStripMenuItem.Checked = bAutostart;
@@ -612,7 +612,7 @@ namespace PVHTTPServer {
             startMinimizedToolStripMenuItem.Checked = bStartMinimized;
             minimzeToTrayIconToolStripMenuItem.Checked = bMinimizeToIcon;
 
-            tbutnRun.Enabled = ((httpsrv == null) || (httpsrv.State == PVHTTPWebServer.ERunState.Idle));
+            tbutnRun.Enabled = ((httpsrv == null) || (httpsrv.State == PVHTTPWebServer.ERunState.Idle) || (httpsrv.State == PVHTTPWebServer.ERunState.Fail));
             tbutnStop.Enabled = isRunning;
             butnSetDefault.Enabled = !isRunning;
             // A server in Fail with a ServerError logs the error once: the error is cleared

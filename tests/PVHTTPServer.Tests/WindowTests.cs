@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -71,6 +72,8 @@ namespace PVHTTPServer.Tests
             Func<int> fnClick = () =>
             {
                 ToolStripItem item = (ToolStripItem)Item(sName);
+                // Mono's PerformClick clicks a disabled item too, which a user cannot.
+                Assert.True(item.Enabled, sName + " is disabled");
                 if (item.OwnerItem is ToolStripMenuItem menu)
                     menu.ShowDropDown();
                 item.PerformClick();
@@ -230,6 +233,18 @@ namespace PVHTTPServer.Tests
 
                 win.Click("tbutnClearLog");
                 Assert.Empty(win.Log());
+
+                // The listener under the running server fails: Run starts a new server.
+                const BindingFlags bfField = BindingFlags.NonPublic | BindingFlags.Instance;
+                object srv = typeof(FormServer).GetField("httpsrv", bfField).GetValue(win.Form);
+                object web = typeof(PVHTTPServerLib.PVHTTPWebServer).GetField("wbsrv", bfField).GetValue(srv);
+                ((HttpListener)typeof(GWUtilities.Net.WebServer).GetField("listener", bfField).GetValue(web)).Stop();
+                ServerLibTests.WaitFor(() => win.Log().Any(s => s.Contains("ERROR: server stopped")));
+                Assert.Equal("Fail", win.On(() => ((Label)win.Item("lblState")).Text));
+                win.Click("tbutnRun");
+                Assert.Equal("Running", win.On(() => ((Label)win.Item("lblState")).Text));
+                using (HttpWebResponse resp = ServerLibTests.Send(sPrefix + "?type=xtest1&host=h"))
+                    Assert.Equal(HttpStatusCode.OK, resp.StatusCode);
 
                 win.Click("tbutnStop");
                 Assert.False(win.On(() => ((TextBox)win.Item("tbxServer")).ReadOnly));
