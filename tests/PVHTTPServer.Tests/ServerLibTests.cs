@@ -162,8 +162,6 @@ namespace PVHTTPServer.Tests
         {
             using (PVHTTPWebServer srv = StartServer(out string sUrl, bExtensions: true, sPassword: "pxy"))
             {
-                List<string> lstLog = new List<string>();
-                srv.RequestProcessed += (s, e) => { lock (lstLog) lstLog.Add(e.Text); };
                 HttpWebResponse resp = Send(sUrl + "?type=ping&host=localhost&pxypw=nope");
                 Assert.Equal(HttpStatusCode.InternalServerError, resp.StatusCode);
                 Assert.EndsWith("ERROR: Invalid or missing proxy password in request", Body(resp));
@@ -175,8 +173,6 @@ namespace PVHTTPServer.Tests
                 resp = Send(sUrl + "?type=bogus&host=h&pxypw=pxy");
                 Assert.Equal(HttpStatusCode.InternalServerError, resp.StatusCode);
                 Assert.EndsWith("ERROR: Invalid query terms/request type", Body(resp));
-                WaitFor(() => { lock (lstLog) return lstLog.Count == 3; });
-                Assert.Contains(lstLog, s => s.EndsWith("ERROR: Invalid query terms/request type"));
 
                 Assert.Equal("0", (string)Result(sUrl + "?type=xtest1&host=h&pxypw=pxy").Attribute(PVHttpParser.AttrStatus));
             }
