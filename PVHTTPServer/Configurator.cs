@@ -40,7 +40,7 @@ namespace PVHTTPServer
             Configurator config = null;
             try
             {
-                if (!UtilitySerializer.Load<Configurator>((string)null, (string)null, out config, out error))
+                if (!UtilitySerializer.Load<Configurator>(null, null, out config, out error))
                 {
                     config = null;
                 }

@@ -800,7 +800,7 @@ namespace PVHTTPServer {
             }
         }
         private void LoadConfiguration() {
-            CurrentConfiguration = (Configurator) Configurator.Load();
+            CurrentConfiguration = Configurator.Load();
             bLogging = CurrentConfiguration.Logging;
             bMenusVisible = CurrentConfiguration.MenusVisible;
             bAutostart = CurrentConfiguration.Autostart;
