@@ -707,10 +707,10 @@ namespace PVHTTPServer {
                 // The icon is hidden before disposal so it leaves the notification area at once.
                 // The icon disposed here is the same object as iconTray.
                 trayIcon.Visible = false;
-                Icon CurrentIcon = trayIcon.Icon;
+                Icon iconCurrent = trayIcon.Icon;
                 trayIcon.Icon = null;
-                if (CurrentIcon != null) {
-                    CurrentIcon.Dispose();
+                if (iconCurrent != null) {
+                    iconCurrent.Dispose();
                 }
                 trayIcon.Dispose();
             }
@@ -816,9 +816,8 @@ namespace PVHTTPServer {
                 sPasswordConfig = null;
             }
             sServerPrefix = CurrentConfiguration.Prefix;
-            string sDef = PVHTTPWebServer.DefaultHostPrefix;
             if (string.IsNullOrEmpty(sServerPrefix)) {
-                sServerPrefix = sDef;
+                sServerPrefix = PVHTTPWebServer.DefaultHostPrefix;
             }
             tbxPw.Text = sPasswordConfig;
             tbxServer.Text = sServerPrefix;
@@ -931,8 +930,8 @@ namespace PVHTTPServer {
                     string sLoadMsg = string.Format("Extension load error: {0}", httpsrvNew.Extensions.LoadingMessage);
                     addLogMessage(sLoadMsg, true);
                 }
-                foreach (PVHTTPServerLib.ProxyExtentionItem ExtentionItem in httpsrvNew.Extensions.Dictionary.Values) {
-                    string sXMsg = string.Format("Registered extension {0}", ExtentionItem.ToString());
+                foreach (ProxyExtentionItem proxItem in httpsrvNew.Extensions.Dictionary.Values) {
+                    string sXMsg = string.Format("Registered extension {0}", proxItem.ToString());
                     addLogMessage(sXMsg, true);
                 }
             }
@@ -944,7 +943,7 @@ namespace PVHTTPServer {
         }
         private void ShowStartingDialog(PVHTTPWebServer httpsrvNew) {
             using (FormStarting f = new FormStarting(httpsrvNew)) {
-                DialogResult result = f.ShowDialog();
+                f.ShowDialog();
                 if (!f.Success) {
                     if (f.Error != null) {
                         MessageBox.Show(this, f.Error, "Server Failed to Start");
@@ -1006,14 +1005,12 @@ namespace PVHTTPServer {
         }
         private static string ExecutableDirectory {
             get {
-                string sCurrent = Path.GetDirectoryName(Application.ExecutablePath);
-                return (sCurrent);
+                return (Path.GetDirectoryName(Application.ExecutablePath));
             }
         }
         private static string HelpDirectory {
             get {
-                string sCurrent = Path.Combine(ExecutableDirectory, @"Help");
-                return (sCurrent);
+                return (Path.Combine(ExecutableDirectory, @"Help"));
             }
         }
         private void StartHelpBrowser() {
