@@ -311,7 +311,7 @@ namespace PVHTTPServerLib
                 sLog                = String.Format("From {0} ERROR: {1}", request.RemoteEndPoint.Address.ToString(), sError);
 
                 var buffer = System.Text.Encoding.UTF8.GetBytes(sLog);
-                response.StatusCode = 500;
+                response.StatusCode = (int)HttpStatusCode.InternalServerError;
                 response.OutputStream.Write(buffer, 0, buffer.Count());
             }
             else if (sLog != null)
@@ -439,12 +439,12 @@ namespace PVHTTPServerLib
 
             xRoot.Add(xeExtensionAttrs);
 
-            SendResponse(response, xdocResponse, 200);
+            SendResponse(response, xdocResponse, (int)HttpStatusCode.OK);
         }
 
         protected void pingServerICMP(HttpListenerResponse response, RequestPackage rpkg)
         {
-            IPAddress           ipAddr      = System.Net.IPAddress.Parse("0.0.0.0");
+            IPAddress           ipAddr      = IPAddress.Any;
             long                lRTT        = -1;
             IPStatus            status      = IPStatus.DestinationHostUnreachable;
             String              sErrorMsg   = null;
@@ -491,7 +491,7 @@ namespace PVHTTPServerLib
 
             xRoot.Add(xeExtensionAttrs);
 
-            SendResponse(response, xdocResponse, 200);
+            SendResponse(response, xdocResponse, (int)HttpStatusCode.OK);
         }
 
         protected void pingServerTCP(HttpListenerResponse response, RequestPackage rpkg)
@@ -547,7 +547,7 @@ namespace PVHTTPServerLib
 
             xRoot.Add(xeExtensionAttrs);
 
-            SendResponse(response, xdocResponse, 200);
+            SendResponse(response, xdocResponse, (int)HttpStatusCode.OK);
         }
 
 
@@ -601,7 +601,7 @@ namespace PVHTTPServerLib
             if( xeQuery != null )
                 xRoot.Add(xeQuery);
 
-            SendResponse(response, xdocResponse, 200);
+            SendResponse(response, xdocResponse, (int)HttpStatusCode.OK);
         }
         #endregion
 
