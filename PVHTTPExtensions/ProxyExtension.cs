@@ -49,7 +49,7 @@ namespace PVHTTPExtensions
 
     public string Token
     {
-      get { return        Exemplar.Token; }
+      get { return Exemplar.Token; }
     }
 
     protected ProxyExtensionGeneratorBase() {}
@@ -65,7 +65,7 @@ namespace PVHTTPExtensions
       Exemplar = Generate();
     }
 
-    public override ProxyExtension  Generate()
+    public override ProxyExtension Generate()
     {
       // The lock is on the shared Type object, so Generate calls for the same TExtension run one
       // at a time, across all generators.

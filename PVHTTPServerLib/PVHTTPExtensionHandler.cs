@@ -181,7 +181,7 @@ namespace PVHTTPServerLib
                                 if (!dictGens.ContainsKey(sKey))
                                 {
                                     ProxyExtentionItem   proxItem    = new ProxyExtentionItem(extGenBase, sfnDll, sVersion );
-                                    dictGens.Add(extGenBase.Token.ToLower(), proxItem );
+                                    dictGens.Add(sKey, proxItem );
                                 }
                             }
                         }
